@@ -192,11 +192,11 @@ namespace ConfigDOTNETforCARCASION
 							NamedPermissionSet carcasion = new NamedPermissionSet("carcasion",myPermission);
 							current.AddNamedPermissionSet(carcasion);
 
-							SiteMembershipCondition smcSite1 = new SiteMembershipCondition("app.portal.example");
+							UrlMembershipCondition smcSite1 = new UrlMembershipCondition("https://app.portal.example/*");
 							UnionCodeGroup ucgWeb1 = new UnionCodeGroup(smcSite1, new PolicyStatement(carcasion));
 							ucgWeb1.Name = "app.portal.example";
 							cdMachine.AddChild(ucgWeb1);
-							SiteMembershipCondition smcSite2 = new SiteMembershipCondition("test.portal.example");
+							UrlMembershipCondition smcSite2 = new UrlMembershipCondition("https://test.portal.example/*");
 							UnionCodeGroup ucgWeb2 = new UnionCodeGroup(smcSite2, new PolicyStatement(carcasion));
 							ucgWeb2.Name = "test.portal.example";
 							cdMachine.AddChild(ucgWeb2);
@@ -293,13 +293,13 @@ namespace ConfigDOTNETforCARCASION
 				skey.Flush();
 				key=skey.CreateSubKey("app");
 				key.Flush();
-				key.SetValue("http",2,RegistryValueKind.DWord);
+				key.SetValue("http",3,RegistryValueKind.DWord);
 				key.SetValue("https",2,RegistryValueKind.DWord);
 				key.Flush();
 				key.Close();
 				key=skey.CreateSubKey("test");
 				key.Flush();
-				key.SetValue("http",2,RegistryValueKind.DWord);
+				key.SetValue("http",3,RegistryValueKind.DWord);
 				key.SetValue("https",2,RegistryValueKind.DWord);
 				key.Flush();
 				key.Close();

@@ -20,9 +20,9 @@ namespace ConfigDOTNETforCARCASION.Tests
 			"HKEY_LOCAL_MACHINE\\Software\\Wow6432Node\\" + IEHosting,
 			"HKEY_CURRENT_USER\\Software\\" + IEHosting,
 			"HKEY_CURRENT_USER\\Software\\Wow6432Node\\" + IEHosting,
-			Settings + "ZoneMap\\Domains\\portal.example\\app\\http=2",
+			Settings + "ZoneMap\\Domains\\portal.example\\app\\http=3",
 			Settings + "ZoneMap\\Domains\\portal.example\\app\\https=2",
-			Settings + "ZoneMap\\Domains\\portal.example\\test\\http=2",
+			Settings + "ZoneMap\\Domains\\portal.example\\test\\http=3",
 			Settings + "ZoneMap\\Domains\\portal.example\\test\\https=2",
 		};
 
@@ -49,22 +49,23 @@ namespace ConfigDOTNETforCARCASION.Tests
 			Assert.Equal(Convert.ToInt32("1000011", 2), domain.GetData("flags"));
 			AppDomain.Unload(domain);
 
-			PolicyLevel machine = PolicyLevel.CreateAppDomainLevel();
-			machine.FromXml(SecurityElement.FromString(File.ReadAllText(ProgramRun.Level("Machine").StoreLocation)));
-			NamedPermissionSet set = machine.GetNamedPermissionSet("carcasion");
+			// Read as saved: Mono makes no UrlMembershipCondition from XML.
+			SecurityElement machine = SecurityElement.FromString(File.ReadAllText(ProgramRun.Level("Machine").StoreLocation));
+			NamedPermissionSet set = new NamedPermissionSet("carcasion");
+			set.FromXml(Assert.Single(Children(machine.SearchForChildByTag("NamedPermissionSets")), e => e.Attribute("Name") == "carcasion"));
 			Assert.Equal(7, set.Count);
 			foreach (Type type in new Type[] { typeof(EnvironmentPermission), typeof(FileDialogPermission), typeof(FileIOPermission), typeof(UIPermission), typeof(System.Net.WebPermission), typeof(ReflectionPermission) })
 				Assert.True(((IUnrestrictedPermission)set.GetPermission(type)).IsUnrestricted(), type.Name);
 			Assert.Equal(SecurityPermissionFlag.UnmanagedCode | SecurityPermissionFlag.Assertion | SecurityPermissionFlag.SkipVerification | SecurityPermissionFlag.SerializationFormatter,
 				((SecurityPermission)set.GetPermission(typeof(SecurityPermission))).Flags);
-			CodeGroup[] groups = machine.RootCodeGroup.Children.Cast<CodeGroup>().ToArray();
+			SecurityElement[] groups = Children(machine.SearchForChildByTag("CodeGroup"));
 			foreach (string host in new string[] { "app.portal.example", "test.portal.example" })
 			{
-				CodeGroup group = Assert.Single(groups, g => g.Name == host);
-				Assert.Equal(new SiteMembershipCondition(host), group.MembershipCondition);
-				Assert.Equal("carcasion", group.PermissionSetName);
+				SecurityElement group = Assert.Single(groups, e => e.Attribute("Name") == host);
+				Assert.Equal(new UrlMembershipCondition("https://" + host + "/*").ToXml().ToString(), group.SearchForChildByTag("IMembershipCondition").ToString());
+				Assert.Equal("carcasion", group.SearchForChildByTag("PermissionSet").Attribute("Name"));
 			}
-			Assert.Contains(groups, g => g.Name == "unrelated");
+			Assert.Contains(groups, e => e.Attribute("Name") == "unrelated");
 
 			Assert.Empty(Directory.GetFiles(Config("Framework"), "security.config.cch*"));
 			Assert.Empty(Directory.GetFiles(Config("Framework64"), "security.config.cch*"));
@@ -94,6 +95,11 @@ namespace ConfigDOTNETforCARCASION.Tests
 			domain.DoCallBack(ReadRegistry);
 			Assert.Equal(WrittenValues, (string[])domain.GetData("registry"));
 			AppDomain.Unload(domain);
+		}
+
+		static SecurityElement[] Children(SecurityElement element)
+		{
+			return element.Children.Cast<SecurityElement>().ToArray();
 		}
 
 		// The callbacks below run in the program's domain.
