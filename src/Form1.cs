@@ -137,6 +137,7 @@ namespace ConfigDOTNETforCARCASION
 				MessageBox.Show("Die Sicherheitseinstellungen Ihres Browsers lassen das Ausführen dieser Anwendung direkt aus dem Internet nicht zu."
 					+"\r\nLaden Sie sich die Datei herunter und starten Sie diese lokal!");
 				this.Close();
+				return;
 			}
 			try 
 			{
@@ -307,6 +308,10 @@ namespace ConfigDOTNETforCARCASION
 				skey.Close();
 				rkey.Flush();
 				rkey.Close();
+			}
+			catch
+			{
+				str+="Registry-Werte konnten nicht geschrieben werden.\r\n";
 			}
 			finally
 			{

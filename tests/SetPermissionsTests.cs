@@ -97,6 +97,21 @@ namespace ConfigDOTNETforCARCASION.Tests
 			AppDomain.Unload(domain);
 		}
 
+		[Fact]
+		public void AMissingZoneFlagsValueEndsInTheRegistryMessage()
+		{
+			AppDomain domain = ProgramRun.FreshStart();
+			domain.DoCallBack(ClearRegistry);
+			domain.DoCallBack(DeleteZoneFlags);
+			ProgramRun.Click(domain, "Berechtigungen setzen");
+			domain.DoCallBack(ClearRegistry);
+			string message = (string)domain.GetData("message");
+			AppDomain.Unload(domain);
+
+			Assert.StartsWith("Registry-Werte konnten nicht geschrieben werden.\r\n", message);
+			Assert.EndsWith("Bei Problemen wenden Sie sich bitte an unseren Support.", message);
+		}
+
 		static SecurityElement[] Children(SecurityElement element)
 		{
 			return element.Children.Cast<SecurityElement>().ToArray();
@@ -124,6 +139,11 @@ namespace ConfigDOTNETforCARCASION.Tests
 				group.Name = name;
 				root.AddChild(group);
 			}
+		}
+
+		static void DeleteZoneFlags()
+		{
+			Registry.CurrentUser.OpenSubKey(Settings.Substring(Settings.IndexOf('\\') + 1) + "Zones\\2", true).DeleteValue("Flags");
 		}
 
 		static void MakeMachineStoreAFolder()
