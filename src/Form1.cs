@@ -224,7 +224,7 @@ namespace ConfigDOTNETforCARCASION
 					}
 					catch{}
 				}
-				if(Directory.Exists(Environment.GetEnvironmentVariable("windir")+"\\Microsoft.NET\\Framework64"))
+				if(Directory.Exists(Environment.GetEnvironmentVariable("windir")+"\\Microsoft.NET\\Framework64\\v2.0.50727\\CONFIG"))
 				{
 					files = Directory.GetFiles(Environment.GetEnvironmentVariable("windir")+"\\Microsoft.NET\\Framework64\\v2.0.50727\\CONFIG", "security.config.cch*");
 					for(int i=0;i<files.Length;i++)
@@ -253,6 +253,7 @@ namespace ConfigDOTNETforCARCASION
 				key=rkey.OpenSubKey("Software\\Microsoft\\.NETFramework",true);
 				skey.SetValue("EnableIEHosting", 1, RegistryValueKind.DWord);
 				skey.Close();
+				key.Close();
 				skey=rkey.CreateSubKey("Software\\Wow6432Node\\Microsoft\\.NETFramework");
 				skey.SetValue("EnableIEHosting", 1, RegistryValueKind.DWord);
 				skey.Close();
@@ -263,6 +264,7 @@ namespace ConfigDOTNETforCARCASION
 				key=rkey.OpenSubKey("Software\\Microsoft\\.NETFramework",true);
 				skey.SetValue("EnableIEHosting", 1, RegistryValueKind.DWord);
 				skey.Close();
+				key.Close();
 				skey=rkey.CreateSubKey("Software\\Wow6432Node\\Microsoft\\.NETFramework");
 				skey.SetValue("EnableIEHosting", 1, RegistryValueKind.DWord);
 				skey.Close();
@@ -280,9 +282,9 @@ namespace ConfigDOTNETforCARCASION
 				RegistryKey key;
 				rkey=Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\\Zones\\2",true);
 				int i = (int)rkey.GetValue("Flags");
-				string asString = System.Convert.ToString(i,2);
+				string asString = System.Convert.ToString(i,2).PadLeft(32,'0');
 				char[] chars = asString.ToCharArray();
-				chars[5]='1';
+				chars[30]='1';
 				string outString = new string(chars, 0, chars.Length);
 				int outCvrt = System.Convert.ToInt32(outString, 2);
 				rkey.SetValue("Flags", outCvrt, RegistryValueKind.DWord);
