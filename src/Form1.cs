@@ -16,8 +16,8 @@ namespace ConfigDOTNETforCARCASION
 	public class Form1 : System.Windows.Forms.Form
 	{
 		private System.Windows.Forms.Button BtnSetPermissions;
-		private System.Windows.Forms.Button button1;
-		private System.Windows.Forms.TextBox textBox1;
+		private System.Windows.Forms.Button BtnClose;
+		private System.Windows.Forms.TextBox TxtExplanation;
 		private System.ComponentModel.Container components = null;
 
 		public Form1()
@@ -53,8 +53,8 @@ namespace ConfigDOTNETforCARCASION
 		private void InitializeComponent()
 		{
 			this.BtnSetPermissions = new System.Windows.Forms.Button();
-			this.button1 = new System.Windows.Forms.Button();
-			this.textBox1 = new System.Windows.Forms.TextBox();
+			this.BtnClose = new System.Windows.Forms.Button();
+			this.TxtExplanation = new System.Windows.Forms.TextBox();
 			this.SuspendLayout();
 			// 
 			// BtnSetPermissions
@@ -66,27 +66,27 @@ namespace ConfigDOTNETforCARCASION
 			this.BtnSetPermissions.Text = "&Berechtigungen setzen";
 			this.BtnSetPermissions.Click += new System.EventHandler(this.BtnSetPermissions_Click);
 			// 
-			// button1
+			// BtnClose
 			// 
-			this.button1.Location = new System.Drawing.Point(340, 272);
-			this.button1.Name = "button1";
-			this.button1.Size = new System.Drawing.Size(150, 23);
-			this.button1.TabIndex = 4;
-			this.button1.Text = "Fenster &schliessen";
-			this.button1.Click += new System.EventHandler(this.button1_Click);
+			this.BtnClose.Location = new System.Drawing.Point(340, 272);
+			this.BtnClose.Name = "BtnClose";
+			this.BtnClose.Size = new System.Drawing.Size(150, 23);
+			this.BtnClose.TabIndex = 4;
+			this.BtnClose.Text = "Fenster &schliessen";
+			this.BtnClose.Click += new System.EventHandler(this.BtnClose_Click);
 			// 
-			// textBox1
+			// TxtExplanation
 			// 
-			this.textBox1.BorderStyle = System.Windows.Forms.BorderStyle.None;
-			this.textBox1.Font = new System.Drawing.Font("Microsoft Sans Serif", 10F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((System.Byte)(0)));
-			this.textBox1.ForeColor = System.Drawing.Color.Black;
-			this.textBox1.Location = new System.Drawing.Point(16, 8);
-			this.textBox1.Multiline = true;
-			this.textBox1.Name = "textBox1";
-			this.textBox1.ReadOnly = true;
-			this.textBox1.Size = new System.Drawing.Size(532, 248);
-			this.textBox1.TabIndex = 5;
-			this.textBox1.Text = "\"car.nortera\" verwendet für die Fotobearbeitung, den Import von externen Dokumenten und den Import von Kalkulationen eine lokale Komponente, die automatisch über die Web-Seite heruntergeladen wird. Damit diese ausgeführt werden kann, müssen auf Ihrem Rechner im sogenannten \".Net-Framework\" einige Berechtigungen vergeben werden.\r\n"
+			this.TxtExplanation.BorderStyle = System.Windows.Forms.BorderStyle.None;
+			this.TxtExplanation.Font = new System.Drawing.Font("Microsoft Sans Serif", 10F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((System.Byte)(0)));
+			this.TxtExplanation.ForeColor = System.Drawing.Color.Black;
+			this.TxtExplanation.Location = new System.Drawing.Point(16, 8);
+			this.TxtExplanation.Multiline = true;
+			this.TxtExplanation.Name = "TxtExplanation";
+			this.TxtExplanation.ReadOnly = true;
+			this.TxtExplanation.Size = new System.Drawing.Size(532, 248);
+			this.TxtExplanation.TabIndex = 5;
+			this.TxtExplanation.Text = "\"car.nortera\" verwendet für die Fotobearbeitung, den Import von externen Dokumenten und den Import von Kalkulationen eine lokale Komponente, die automatisch über die Web-Seite heruntergeladen wird. Damit diese ausgeführt werden kann, müssen auf Ihrem Rechner im sogenannten \".Net-Framework\" einige Berechtigungen vergeben werden.\r\n"
 				+"Dieses Programm setzt die notwendigen Rechte im lokalen .Net-Framework.\r\n"
 				+"\r\n"
 				+"Folgende Rechte werden gesetzt:\r\n"
@@ -103,8 +103,8 @@ namespace ConfigDOTNETforCARCASION
 			this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
 			this.BackColor = System.Drawing.SystemColors.Control;
 			this.ClientSize = new System.Drawing.Size(562, 312);
-			this.Controls.Add(this.textBox1);
-			this.Controls.Add(this.button1);
+			this.Controls.Add(this.TxtExplanation);
+			this.Controls.Add(this.BtnClose);
 			this.Controls.Add(this.BtnSetPermissions);
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedToolWindow;
 			this.Name = "Form1";
@@ -326,7 +326,7 @@ namespace ConfigDOTNETforCARCASION
 			this.Close();
 		}
 
-		private void button1_Click(object sender, System.EventArgs e)
+		private void BtnClose_Click(object sender, System.EventArgs e)
 		{
 			this.Close();
 		}
