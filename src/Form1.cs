@@ -193,12 +193,12 @@ namespace ConfigDOTNETforCARCASION
 							NamedPermissionSet carcasion = new NamedPermissionSet("carcasion",myPermission);
 							current.AddNamedPermissionSet(carcasion);
 
-							UrlMembershipCondition smcSite1 = new UrlMembershipCondition("https://app.portal.example/*");
-							UnionCodeGroup ucgWeb1 = new UnionCodeGroup(smcSite1, new PolicyStatement(carcasion));
+							UrlMembershipCondition umcSite1 = new UrlMembershipCondition("https://app.portal.example/*");
+							UnionCodeGroup ucgWeb1 = new UnionCodeGroup(umcSite1, new PolicyStatement(carcasion));
 							ucgWeb1.Name = "app.portal.example";
 							cdMachine.AddChild(ucgWeb1);
-							UrlMembershipCondition smcSite2 = new UrlMembershipCondition("https://test.portal.example/*");
-							UnionCodeGroup ucgWeb2 = new UnionCodeGroup(smcSite2, new PolicyStatement(carcasion));
+							UrlMembershipCondition umcSite2 = new UrlMembershipCondition("https://test.portal.example/*");
+							UnionCodeGroup ucgWeb2 = new UnionCodeGroup(umcSite2, new PolicyStatement(carcasion));
 							ucgWeb2.Name = "test.portal.example";
 							cdMachine.AddChild(ucgWeb2);
 							SecurityManager.SavePolicy();
