@@ -147,7 +147,7 @@ namespace ConfigDOTNETforCARCASION
 
 					CodeGroup cdMachine = current.RootCodeGroup;
 
-					if (current.Label.ToString()=="Machine")
+					if (current.Label=="Machine")
 					{
 						if (cdMachine.Name=="All_Code")
 						{
